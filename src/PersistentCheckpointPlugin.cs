@@ -43,7 +43,7 @@ public sealed class PersistentCheckpointPlugin : BasePlugin
     public override bool Unload()
     {
         CheckpointStore.Flush(System.TimeSpan.FromSeconds(3));
-        _harmony?.UnpatchSelf();
+        _harmony?.UnpatchAll(Guid);
         return true;
     }
 }

@@ -8,12 +8,12 @@ namespace GTFO.PersistentCheckpoint.Patches;
 internal static class CaptureCheckpointPatch
 {
     /// <summary>
-    /// Only the RESULT buffer counts as a checkpoint capture; captures into other buffer types are
+    /// Only the CHECKPOINT buffer counts as a checkpoint capture; captures into other buffer types are
     /// ignored.
     /// </summary>
     private static void Postfix(eBufferType __0)
     {
-        if (__0 == eBufferType.RESULT)
+        if (__0 == eBufferType.CHECKPOINT)
             ResumeCoordinator.CaptureCheckpoint();
     }
 }
