@@ -15,7 +15,7 @@ using UnityEngine;
 using Object = UnityEngine.Object;
 
 public enum eGameStateName { Offline, Lobby, InLevel, ExpeditionSuccess }
-public enum eRundownKey { None, Local, Latest }
+public enum eRundownKey { None, Local }
 public enum eRundownTier { TierA, TierB, TierC, TierD, TierE }
 public enum InventorySlot { GearStandard, GearSpecial, GearClass }
 
@@ -137,6 +137,8 @@ public static class GS_Lobby
             return false;
         foreach (var door in Resources.FindObjectsOfTypeAll(Il2CppType.Of<LG_WeakDoor>()))
             Object.Destroy(door.TryCast<LG_WeakDoor>()!.gameObject);
+        var package = RundownManager.GetActiveExpeditionData();
+        expedition.SetSeeds(package.hostIDSeed, package.sessionSeed);
         for (var key = 1; key <= expedition.DoorCount; key++)
             LG_WeakDoor.Build((ushort)key);
         foreach (var buffer in SNet.Capture.m_buffers)

@@ -24,7 +24,7 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         private readonly T[] _items;
         public Il2CppStructArray(T[] items) => _items = (T[])items.Clone();
         public int Length => _items.Length;
-        public T this[int index] { get => _items[index]; set => _items[index] = value; }
+        public T this[int index] => _items[index];
         internal T[] ToArray() => (T[])_items.Clone();
     }
 }

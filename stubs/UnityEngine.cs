@@ -160,7 +160,6 @@ namespace UnityEngine
         public float x, y, z;
         public Vector3(float x, float y, float z) => (this.x, this.y, this.z) = (x, y, z);
         public static Vector3 operator +(Vector3 a, Vector3 b) => new(a.x + b.x, a.y + b.y, a.z + b.z);
-        public override string ToString() => $"({x:F1}, {y:F1}, {z:F1})";
     }
 
     public static class Mathf
