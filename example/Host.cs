@@ -4,6 +4,8 @@ using BepInEx;
 using BepInEx.Unity.IL2CPP;
 using CellMenu;
 using GameData;
+using Il2CppInterop.Runtime;
+using LevelGeneration;
 using Player;
 using SNetwork;
 using UnityEngine;
@@ -95,6 +97,16 @@ public static class Host
             GameObject.Find("GTFO_PersistentCheckpoint")!.SendMessage("Update");
         }
     }
+
+    /// <summary>The level's door under the replicator key.</summary>
+    public static LG_WeakDoor Door(int key) => Resources.FindObjectsOfTypeAll(Il2CppType.Of<LG_WeakDoor>())
+        .Select(item => item.TryCast<LG_WeakDoor>()!).Single(door => door.name == $"Door {key}");
+
+    public static eDoorStatus DoorState(LG_WeakDoor door) => door.m_syncComp!.TryCast<LG_Door_Sync>()!.GetCurrentSyncState().status;
+
+    /// <summary>The host blows the door open: a live change through its state replicator.</summary>
+    public static void DestroyDoor(LG_WeakDoor door)
+        => door.m_syncComp!.TryCast<LG_Door_Sync>()!.m_stateReplicator.OnStateChange_Master(new pDoorState { status = eDoorStatus.Destroyed });
 
     public static void Quit() => GameObject.Find("GTFO_PersistentCheckpoint")!.SendMessage("OnApplicationQuit");
 }

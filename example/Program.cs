@@ -5,7 +5,6 @@ using GTFO.PersistentCheckpoint.Example;
 using LevelGeneration;
 using Player;
 using SNetwork;
-using UnityEngine;
 
 Host.LoadPlugin(args.Length > 0 ? args[0] : Path.Combine(Environment.CurrentDirectory, "BepInEx", "config"));
 Host.OpenLobby();
@@ -18,16 +17,15 @@ Console.WriteLine(resume.IsVisible
 GS_Lobby.TryStartLevelTrigger();
 // Ten seconds of frames: any recall, its door preparation and the canonical all-player recall finish in them.
 Host.Frames(100);
-var doors = Resources.FindObjectsOfTypeAll(Il2CppInterop.Runtime.Il2CppType.Of<LG_WeakDoor>())
-    .Select(item => item.TryCast<LG_WeakDoor>()!).OrderBy(door => door.name).ToList();
+var doors = Enumerable.Range(1, Host.Expedition.DoorCount).Select(Host.Door).ToList();
 var agent = PlayerManager.GetLocalPlayerAgent()!;
 Console.WriteLine($"In level: clock {Clock.ExpeditionProgressionTime:F1} s, host health {agent.Damage.Health:F1}, " + string.Join(", ",
-    doors.Select(door => $"{door.name} {door.m_syncComp!.TryCast<LG_Door_Sync>()!.GetCurrentSyncState().status}" +
+    doors.Select(door => $"{door.name} {Host.DoorState(door)}" +
         (door.m_destructionComp!.TryCast<LG_WeakDoor_Destruction>()!.SkinnedDoorEnabled ? " (repaired)" : ""))));
 
 // Play on: time passes, the host is hurt, a door is blown open, and the game captures its checkpoint.
 Clock.ExpeditionProgressionTime += 60f;
 agent.Damage.Health -= 5f;
-doors[1].m_syncComp!.TryCast<LG_Door_Sync>()!.m_stateReplicator.OnStateChange_Master(new pDoorState { status = eDoorStatus.Destroyed });
+Host.DestroyDoor(doors[1]);
 SNet.Capture.CaptureGameState(eBufferType.CHECKPOINT);
 Host.Quit();

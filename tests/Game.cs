@@ -4,8 +4,6 @@ using System.Security.Cryptography;
 using CellMenu;
 using GTFO.PersistentCheckpoint.Example;
 using GTFO.PersistentCheckpoint.Persistence;
-using Il2CppInterop.Runtime;
-using LevelGeneration;
 using Player;
 using SNetwork;
 using Xunit;
@@ -94,12 +92,4 @@ internal static class Game
         => SNet.Slots.SlottedPlayers.Single(player => player.Lookup == lookup).PlayerAgent!.TryCast<PlayerAgent>()!;
 
     internal static PlayerAmmoStorage Ammo(ulong lookup) => PlayerBackpackManager.Backpacks[lookup].AmmoStorage;
-
-    internal static LG_WeakDoor Door(int key) => UnityEngine.Resources.FindObjectsOfTypeAll(Il2CppType.Of<LG_WeakDoor>())
-        .Select(item => item.TryCast<LG_WeakDoor>()!).Single(door => door.name == $"Door {key}");
-
-    internal static void Destroy(LG_WeakDoor door)
-        => door.m_syncComp!.TryCast<LG_Door_Sync>()!.m_stateReplicator.OnStateChange_Master(new pDoorState { status = eDoorStatus.Destroyed });
-
-    internal static eDoorStatus State(LG_WeakDoor door) => door.m_syncComp!.TryCast<LG_Door_Sync>()!.GetCurrentSyncState().status;
 }

@@ -12,7 +12,7 @@ public sealed class RecallTests
     private static void PlayAndDestroyDoor()
     {
         Clock.ExpeditionProgressionTime = 42f;
-        Game.Destroy(Game.Door(2));
+        Host.DestroyDoor(Host.Door(2));
     }
 
     private static void AllInLevel()
@@ -34,10 +34,10 @@ public sealed class RecallTests
         Host.Frames(1);
         Assert.Equal(["TEMPORAL INSTABILITY DETECTED\nRESTORING TIMELINE...\nEL PSY KONGROO"], Game.Warnings);
         Host.Frames(28);
-        Assert.Equal(eDoorStatus.Closed, Game.State(Game.Door(2)));
+        Assert.Equal(eDoorStatus.Closed, Host.DoorState(Host.Door(2)));
         Host.Frames(3);
-        Assert.Equal(eDoorStatus.Destroyed, Game.State(Game.Door(2)));
-        Assert.Equal(eDoorStatus.Closed, Game.State(Game.Door(1)));
+        Assert.Equal(eDoorStatus.Destroyed, Host.DoorState(Host.Door(2)));
+        Assert.Equal(eDoorStatus.Closed, Host.DoorState(Host.Door(1)));
         // A capture while the doors settle is not saved.
         SNet.Capture.CaptureGameState(eBufferType.CHECKPOINT);
         Host.Frames(6);
@@ -71,7 +71,7 @@ public sealed class RecallTests
         Assert.Contains(error, Game.Log);
         Assert.Null(ResumeCoordinator.PendingRecall);
         Assert.Equal(0f, Clock.ExpeditionProgressionTime);
-        Assert.Equal(eDoorStatus.Closed, Game.State(Game.Door(2)));
+        Assert.Equal(eDoorStatus.Closed, Host.DoorState(Host.Door(2)));
     }
 
     [Fact]
@@ -80,7 +80,7 @@ public sealed class RecallTests
         Game.Lobby();
         Game.Resume(PlayAndDestroyDoor);
         Host.Frames(33);
-        Assert.Equal(eDoorStatus.Destroyed, Game.State(Game.Door(2)));
+        Assert.Equal(eDoorStatus.Destroyed, Host.DoorState(Host.Door(2)));
         GameStateManager.CurrentStateName = eGameStateName.Lobby;
         Host.Frames(1);
         Assert.Contains("Cancelled pending checkpoint recall after leaving InLevel during door preparation.", Game.Log);
@@ -122,7 +122,7 @@ public sealed class RecallTests
         GS_Lobby.TryStartLevelTrigger();
         Host.Frames(50);
         Assert.Contains("Skipping door preparation for Door 2: saved door packet size does not match the current game.", Game.Log);
-        Assert.Equal(eDoorStatus.Closed, Game.State(Game.Door(2)));
+        Assert.Equal(eDoorStatus.Closed, Host.DoorState(Host.Door(2)));
         Assert.Equal(42f, Clock.ExpeditionProgressionTime);
     }
 
@@ -135,7 +135,7 @@ public sealed class RecallTests
     {
         Game.Lobby();
         GS_Lobby.TryStartLevelTrigger();
-        var door = Game.Door(2);
+        var door = Host.Door(2);
         SNet.IsMaster = master;
         door.OnSyncDoorStateChange(new pDoorState { status = status }, recall);
         var destruction = door.m_destructionComp!.TryCast<LG_WeakDoor_Destruction>()!;

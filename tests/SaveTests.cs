@@ -17,7 +17,7 @@ public sealed class SaveTests
             Clock.ExpeditionProgressionTime = 42f;
             Game.Agent(1).Damage.Health = 10f;
             Game.Agent(1).Damage.Infection = 0.25f;
-            Game.Destroy(Game.Door(2));
+            Host.DestroyDoor(Host.Door(2));
         });
         var file = Assert.Single(Game.Files);
         Assert.Equal(saved.Identity.GetFilename(), Path.GetFileName(file));
