@@ -48,7 +48,7 @@ readonly record struct CapturedPlayer(
     float ResourcePackAmmo = 0f,
     float ConsumableAmmo = 0f);
 
-readonly record struct SnapshotLoadResult(CheckpointSnapshot? Snapshot, string Error)
+readonly record struct SnapshotLoadResult(CheckpointSnapshot? Snapshot, string? Error)
 {
     /// <summary>
     /// Success depends only on Snapshot being present; Error is not consulted.

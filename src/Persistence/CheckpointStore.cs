@@ -144,8 +144,8 @@ internal static class CheckpointStore
             writer.Write(FormatVersion);
             WriteSnapshot(writer, snapshot);
         }
-        // Enforces the same cap the reader applies, so a saved file can always be loaded again.
-        if (memory.Length > MaxPayloadBytes)
+        // Enforces the reader's cap on the whole file, hash included, so it can always be loaded again.
+        if (memory.Length + HashLength > MaxPayloadBytes)
             throw new InvalidDataException($"Checkpoint payload is too large ({memory.Length} bytes).");
         var payload = memory.ToArray();
         var hash = SHA256.HashData(payload);
