@@ -86,7 +86,7 @@ internal sealed class PersistentCheckpointController : MonoBehaviour
             .FirstOrDefault(item => item.gameObject.name == name);
         if (existing != null)
         {
-            existing.OnBtnPressCallback = (Il2CppSystem.Action<int>)onPress;
+            existing.OnBtnPressCallback = onPress;
             return existing;
         }
         var gameObject = Instantiate(page.m_readyButtonPrefab, page.m_readyButtonAlign);
@@ -101,7 +101,7 @@ internal sealed class PersistentCheckpointController : MonoBehaviour
         button.Setup();
         button.SetupCMItem();
         ShiftButtonTextRight(button, 40f);
-        button.OnBtnPressCallback = (Il2CppSystem.Action<int>)onPress;
+        button.OnBtnPressCallback = onPress;
         button.SetVisible(false);
         return button;
     }

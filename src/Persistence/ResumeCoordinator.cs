@@ -11,7 +11,7 @@ internal static class ResumeCoordinator
 {
     private static MethodInfo? _setActiveExpedition;
     private static MethodInfo? _startSinglePlayerRecall;
-    private static pActiveExpedition? _freshPackage = null;
+    private static pActiveExpedition? _freshPackage;
     private static bool _hasFreshPackage;
     private static bool _applyingPackage;
     private static bool _suppressCheckpointSave;
@@ -718,9 +718,8 @@ internal static class ResumeCoordinator
         // for the queue.
         if (PlayerResyncQueue.Count == 0)
         {
-            var finished = _playerResyncSnapshot!;
             ClearPlayerResyncs();
-            BeginBridgeRecall(finished);
+            BeginBridgeRecall(snapshot);
             return;
         }
         _nextPlayerResyncTime = Time.realtimeSinceStartup + InitialPlayerResyncDelaySeconds;
@@ -1136,7 +1135,7 @@ internal static class ResumeCoordinator
                         typeof(RundownManager).FullName,
                         "SetActiveExpedition(pActiveExpedition, ExpeditionInTierData[, bool])");
 
-            object[] args = _setActiveExpedition!.GetParameters().Length == 3
+            object[] args = _setActiveExpedition.GetParameters().Length == 3
                 ? new object[] { package, RundownManager.ActiveExpedition!, true }
                 : new object[] { package, RundownManager.ActiveExpedition! };
             // The flag makes OnSelectingExpedition return early when it is re-entered by this
