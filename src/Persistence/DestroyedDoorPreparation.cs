@@ -28,9 +28,9 @@ internal static class DestroyedDoorPreparation
                     capturedByState[(BinaryPrimitives.ReadUInt16LittleEndian(packet), packet[2])] = packet;
 
         var destroyed = new List<(LG_Door_Sync Door, pDoorState State, string Name)>();
-        foreach (var scriptableObject in Resources.FindObjectsOfTypeAll(Il2CppType.Of<LG_WeakDoor>()))
+        foreach (var foundObject in Resources.FindObjectsOfTypeAll(Il2CppType.Of<LG_WeakDoor>()))
         {
-            var weakDoor = scriptableObject.TryCast<LG_WeakDoor>();
+            var weakDoor = foundObject.TryCast<LG_WeakDoor>();
             if (weakDoor == null) continue;
             try
             {
