@@ -12,7 +12,7 @@ using GTFO.PersistentCheckpoint.Persistence;
 namespace GTFO.PersistentCheckpoint;
 
 [BepInPlugin(Guid, Name, Version)]
-[BepInDependency("GTFO.LobbyExpansion", BepInDependency.DependencyFlags.SoftDependency)]
+[BepInDependency(LobbyCompatibility.PluginGuid, BepInDependency.DependencyFlags.SoftDependency)]
 public sealed class PersistentCheckpointPlugin : BasePlugin
 {
     public const string Guid = "com.Mitafen.GTFO.PersistentCheckpoint";

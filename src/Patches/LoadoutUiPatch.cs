@@ -1,6 +1,7 @@
 using CellMenu;
 using HarmonyLib;
 using GTFO.PersistentCheckpoint.Core;
+using GTFO.PersistentCheckpoint.Persistence;
 
 namespace GTFO.PersistentCheckpoint.Patches;
 
@@ -8,7 +9,7 @@ namespace GTFO.PersistentCheckpoint.Patches;
 /// Ordered after LobbyExpansion so the loadout page it may reshape is already set up.
 /// </summary>
 [HarmonyPatch(typeof(CM_PageLoadout), nameof(CM_PageLoadout.Setup))]
-[HarmonyAfter("GTFO.LobbyExpansion")]
+[HarmonyAfter(LobbyCompatibility.PluginGuid)]
 internal static class LoadoutUiPatch
 {
     private static void Postfix(CM_PageLoadout __instance)
